@@ -95,8 +95,8 @@ namespace PortalFlare
                 data.Destination = zdo.GetString("pf_route_destination", string.Empty).Trim();
                 // Stored ints are cast without a range check, so an unknown value becomes an
                 // undefined enum member.
-                data.Mode = (PortalRouteMode)zdo.GetInt("pf_route_mode", (int)PortalRouteMode.Any);
-                data.AccessMode = (PortalAccessMode)zdo.GetInt("pf_access_mode", (int)PortalAccessMode.Everyone);
+                data.Mode = (PortalRouteMode)zdo.GetInt("pf_route_mode", (int)PortalRouteMode.Vanilla);
+                data.AccessMode = (PortalAccessMode)zdo.GetInt("pf_access_mode", (int)PortalAccessMode.Public);
                 data.OwnerId = zdo.GetString("pf_access_owner_id", string.Empty).Trim();
                 data.OwnerName = zdo.GetString("pf_access_owner_name", string.Empty).Trim();
             }
@@ -163,7 +163,7 @@ namespace PortalFlare
                 // New pf_ keys win; cmp_ keys are read only when the pf_ key is absent, and writes
                 // only ever go to pf_ keys.
                 data.Enabled = zdo.GetBool("pf_color_enabled", zdo.GetBool("cmp_enabled", false));
-                data.Mode = (PortalColorMode)zdo.GetInt("pf_color_mode", zdo.GetInt("cmp_mode", (int)PortalColorMode.AreaBased));
+                data.Mode = (PortalColorMode)zdo.GetInt("pf_color_mode", zdo.GetInt("cmp_mode", (int)PortalColorMode.GameDefault));
                 data.PairSharesColor = zdo.GetBool("pf_color_group_shared", zdo.GetBool("cmp_pair_shared", true));
                 data.ColorGroup = zdo.GetString("pf_color_group", string.Empty).Trim();
 

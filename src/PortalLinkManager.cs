@@ -103,6 +103,7 @@ namespace PortalFlare
             var portals = new List<ZDO>();
             CollectPortalZdos(ZDOMan.instance, portals);
             PortalFlareLog.Routing("ForceRouterRefresh collected " + portals.Count + " portal ZDOs before clearing/connecting.");
+            ClearInvalidTargets(portals);
             ConnectPortals(portals);
             PortalFlareLog.Routing("Forced router refresh finished. portalCount=" + portals.Count + ".");
         }
@@ -1191,6 +1192,13 @@ namespace PortalFlare
             {
                 PortalFlareLog.Routing("Blocked PortalFlare destination by permission. reason='" + deniedReason + "', target=" + PortalFlareLog.DescribeZdo(targetZdo));
                 ShowCenterMessage(deniedReason);
+                return true;
+            }
+
+            if (!IsPlayerTeleportable(player))
+            {
+                PortalFlareLog.Routing("Blocked PortalFlare travel: player carries what cannot travel. portal=" + PortalFlareLog.DescribeZdo(zdo));
+                ShowCenterMessage("You are carrying something that cannot travel through portals.");
                 return true;
             }
 
