@@ -528,14 +528,12 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float deltaTime { get; private set; }
-        public static int frameCount { get; private set; }
 
         internal static void Advance(float seconds)
         {
             deltaTime = seconds;
             time += seconds;
             unscaledTime += seconds;
-            frameCount++;
         }
     }
 

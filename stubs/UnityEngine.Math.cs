@@ -34,7 +34,6 @@ namespace UnityEngine
         public static Vector3 one { get { return new Vector3(1f, 1f, 1f); } }
         public static Vector3 up { get { return new Vector3(0f, 1f, 0f); } }
         public static Vector3 forward { get { return new Vector3(0f, 0f, 1f); } }
-        public static Vector3 right { get { return new Vector3(1f, 0f, 0f); } }
 
         public float magnitude
         {
@@ -100,11 +99,6 @@ namespace UnityEngine
             Vector3 axis = new Vector3(rotation.x, rotation.y, rotation.z);
             Vector3 twice = 2f * Vector3.Cross(axis, point);
             return point + rotation.w * twice + Vector3.Cross(axis, twice);
-        }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
         }
     }
 

@@ -106,7 +106,6 @@ public sealed class ZDO
     public Quaternion GetRotation() { return _rotation; }
     public void SetRotation(Quaternion rotation) { _rotation = rotation; }
     public bool IsValid() { return true; }
-    public long GetOwner() { return _owner; }
     public void SetOwner(long uid) { _owner = uid; }
 
     public string GetString(string name, string defaultValue = "") { return Get(name, defaultValue); }
