@@ -14,7 +14,8 @@ namespace PortalFlare
 
         /// <summary>
         /// The same seed always gives the same set. The seed is spread with a multiplicative hash
-        /// before it picks the hue, so neighbouring seeds land far apart on the colour wheel.
+        /// before it picks the hue, so neighbouring seeds land far apart on the colour wheel; its
+        /// low byte sets the saturation between 0.7 and 1, and the value is always full.
         /// </summary>
         internal static PortalColorSet FromSeed(int seed)
         {

@@ -436,6 +436,8 @@ namespace UnityEngine
             }
 
             WaitForSeconds wait = _routine.Current as WaitForSeconds;
+            // A hair early, so that a wait of whole frames is not pushed one frame late by the
+            // rounding of the summed frame times.
             _resumeAt = wait != null ? Time.time + wait.m_seconds - 0.0001f : 0f;
         }
     }
