@@ -444,7 +444,7 @@ namespace UnityEngine
 
     /// <summary>
     /// The stand-in's own frame loop: each frame advances Time, runs Update of every active
-    /// behaviour, resumes coroutines, then runs one IMGUI pass of OnGUI.
+    /// behaviour, resumes coroutines, then runs the IMGUI passes of OnGUI.
     /// </summary>
     public static class Engine
     {
@@ -479,7 +479,21 @@ namespace UnityEngine
 
             Coroutines.RemoveAll(coroutine => coroutine.m_done);
 
-            GUI.BeginPass();
+            // As in Unity, a pass that takes the queued input is followed by a repaint pass, so
+            // the screen shows what the input changed.
+            bool hadAction = GUI.BeginPass();
+            RunOnGUI();
+            GUI.EndPass(false);
+            if (hadAction)
+            {
+                GUI.BeginPass();
+                RunOnGUI();
+                GUI.EndPass(true);
+            }
+        }
+
+        private static void RunOnGUI()
+        {
             foreach (MonoBehaviour behaviour in Behaviours.ToArray())
             {
                 if (IsRunning(behaviour))
@@ -487,8 +501,6 @@ namespace UnityEngine
                     SendMessage(behaviour, "OnGUI");
                 }
             }
-
-            GUI.EndPass();
         }
 
         internal static void SendMessage(MonoBehaviour behaviour, string message)

@@ -80,20 +80,29 @@ namespace UnityEngine
             Lines.Add("[" + text + "]");
         }
 
-        internal static void BeginPass()
+        /// <summary>Starts a pass; hands it the queued action, if any, and says whether it had one.</summary>
+        internal static bool BeginPass()
         {
             Lines.Clear();
             _clickLabel = _textControl = _sliderLabel = null;
-            if (_queued != null)
+            Action queued = _queued;
+            _queued = null;
+            if (queued != null)
             {
-                _queued();
+                queued();
             }
+
+            return queued != null;
         }
 
-        internal static void EndPass()
+        /// <summary>Ends a pass; a repaint pass keeps ActionMissed as the pass before it set it.</summary>
+        internal static void EndPass(bool repaint)
         {
-            ActionMissed = _clickLabel != null || _textControl != null || _sliderLabel != null;
-            _queued = null;
+            if (!repaint)
+            {
+                ActionMissed = _clickLabel != null || _textControl != null || _sliderLabel != null;
+            }
+
             Screen = Lines.ToArray();
         }
 

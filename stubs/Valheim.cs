@@ -412,7 +412,8 @@ public sealed class Game : MonoBehaviour
     }
 
     /// <summary>
-    /// Vanilla pairing: two portals that share a tag and have no target are linked to each other.
+    /// Vanilla pairing: first a portal whose target is gone, or carries another tag, is unlinked;
+    /// then two portals that share a tag and have no target are linked to each other.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ConnectPortals()
@@ -423,6 +424,20 @@ public sealed class Game : MonoBehaviour
             if (ZNetScene.instance.IsPortal(zdo))
             {
                 portals.Add(zdo);
+            }
+        }
+
+        foreach (ZDO portal in portals)
+        {
+            ZDOID targetId = portal.GetZDOID("target");
+            if (!targetId.IsNone())
+            {
+                ZDO target = ZDOMan.instance.GetZDO(targetId);
+                if (target == null || target.GetString("tag") != portal.GetString("tag"))
+                {
+                    portal.Set("target", ZDOID.None);
+                    ZDOMan.instance.ForceSendZDO(portal.m_uid);
+                }
             }
         }
 

@@ -35,7 +35,7 @@ namespace PortalFlare.Tests
         [Fact]
         public void RandomizeColorPicksACustomColour()
         {
-            string output = new GameHost().Run(Commands("portal A 0 3", GameHost.Open("A"), "click Randomize Color", "wait 0.2", "screen"));
+            string output = new GameHost().Run(Commands("portal A 0 3", GameHost.Open("A"), "click Randomize Color", "screen"));
 
             Assert.Contains("[x] Enable custom color on this portal", output);
             Assert.Contains("[x] Selected custom color", output);

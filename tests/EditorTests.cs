@@ -7,7 +7,7 @@ namespace PortalFlare.Tests
         [Fact]
         public void HotkeyOpensTheWindowFreesTheCursorAndHoldsThePlayerUntilClose()
         {
-            string output = new GameHost().Run("portal A 0 3 home", "look A", "key B", "key W", "screen", "show", "click Close", "key W", "show");
+            string output = new GameHost().Run("portal A 0 3 home", "look A", "key B", "key W", "screen", "show", "click Close", "screen", "key W", "show");
 
             Assert.Contains("=== PortalFlare ===\nVanilla tag: home", output);
             foreach (string section in new[] { "== PortalFlare Routing ==", "== PortalFlare Permissions ==", "== PortalFlare Color ==", "== PortalFlare Map Marker ==" })
@@ -17,6 +17,7 @@ namespace PortalFlare.Tests
 
             Assert.Contains("player Viking (1) at (0.00, 0.00, 0.00), admin False, carrying what can't travel False, cursor None visible", output);
             Assert.Contains("player Viking (1) at (0.00, 0.00, 1.00), admin False, carrying what can't travel False, cursor Locked hidden", output);
+            Assert.Contains("(no window open)", output);
         }
 
         [Theory]

@@ -70,14 +70,18 @@ namespace PortalFlare.Tests
         public void DisableRoutingResetsTheRouteAndClearsTargetsThatNoLongerMatch()
         {
             // A routes to B by its name; B is then renamed, so A's stored target no longer
-            // matches, and a refresh forced from any portal clears it.
-            string output = new GameHost().Run(Commands("portal A 0 3", "portal B 3 0", "portal D 0 -3", Route("A", "Alpha", "Bravo", "One-way route"), Route("B", "Bravo", "", "Two-way route"), "wait 2.5", "show", Route("B", "Charlie", "", "Two-way route"), "wait 2.5", "show", GameHost.Open("D"), "click Disable Routing", "show", "enter A"));
+            // matches, and a refresh forced from any portal clears it. A is routed to B again and
+            // its routing disabled: vanilla's next pass drops the link to B, whose tag differs.
+            string output = new GameHost().Run(Commands("portal A 0 3 t1", "portal B 3 0", "portal D 0 -3", Route("A", "Alpha", "Bravo", "One-way route"), Route("B", "Bravo", "", "Two-way route"), "wait 2.5", "show", Route("B", "Charlie", "", "Two-way route"), "wait 2.5", "show", GameHost.Open("D"), "click Disable Routing", "show", "enter A", "click Close", Route("A", "Alpha", "Charlie", "Two-way route"), "wait 2.5", "show", GameHost.Open("A"), "click Disable Routing", "click Close", "wait 5.5", "show", "enter A"));
 
             Assert.Contains("target B", GameHost.PortalBlock(output, "A", 0));
             Assert.Contains("target B", GameHost.PortalBlock(output, "A", 1));
             Assert.Contains("target none\n  route: enabled=True name='Alpha'", GameHost.PortalBlock(output, "A", 2));
             Assert.Contains("route: enabled=False name='' destination='' mode=0 access=0", GameHost.PortalBlock(output, "D", 2));
             Assert.Contains("[Center message] No PortalFlare destination found.", output);
+            Assert.Contains("target B", GameHost.PortalBlock(output, "A", 3));
+            Assert.Contains("target none", GameHost.PortalBlock(output, "A", 4));
+            Assert.EndsWith("[Center message] This portal is not connected.\nViking is at (0.00, 0.00, 0.00)\n", output);
         }
     }
 }
