@@ -115,6 +115,12 @@ namespace PortalFlare
 
         private static void DrawWindow(int id)
         {
+            // The skin is shared with every other GUI, so its styles are given back after drawing.
+            GUIStyle previousLabel = GUI.skin.label;
+            GUIStyle previousButton = GUI.skin.button;
+            GUIStyle previousToggle = GUI.skin.toggle;
+            GUIStyle previousTextField = GUI.skin.textField;
+            GUIStyle previousBox = GUI.skin.box;
             GUI.skin.label = _labelStyle;
             GUI.skin.button = _buttonStyle;
             GUI.skin.toggle = _toggleStyle;
@@ -140,6 +146,12 @@ namespace PortalFlare
             GUILayout.EndScrollView();
             GUILayout.EndVertical();
             GUI.DragWindow(new Rect(0f, 0f, 10000f, 24f));
+
+            GUI.skin.label = previousLabel;
+            GUI.skin.button = previousButton;
+            GUI.skin.toggle = previousToggle;
+            GUI.skin.textField = previousTextField;
+            GUI.skin.box = previousBox;
         }
 
         private static void DrawRoutingSection()
@@ -175,6 +187,7 @@ namespace PortalFlare
             if (GUILayout.Toggle(selected, label) && !selected)
             {
                 _routeData.Mode = mode;
+                _routeData.Enabled = mode != PortalRouteMode.Vanilla;
             }
         }
 
@@ -358,7 +371,8 @@ namespace PortalFlare
                 PortalFlareLog.Editor("One-way route had no destination; using tag/group destination='" + _routeData.Destination + "'.");
             }
 
-            _routeData.Enabled = _routeData.Mode != PortalRouteMode.Vanilla;
+            // Choosing a travel mode ticks the routing box; unticked, it keeps routing off.
+            _routeData.Enabled = _routeData.Enabled && _routeData.Mode != PortalRouteMode.Vanilla;
 
             if (_routeData.AccessMode == PortalAccessMode.Private && string.IsNullOrWhiteSpace(_routeData.OwnerId))
             {

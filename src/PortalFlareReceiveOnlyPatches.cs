@@ -319,10 +319,10 @@ namespace PortalFlare
             try
             {
                 Player player = TryGetPlayerFromArgs(__args);
-                if (player == null)
+                if (player == null && (__args == null || __args.Length == 0))
                 {
-                    // When no argument yields a player, the local player is assumed to be the one
-                    // using the portal.
+                    // Only a method that takes no arguments is assumed to be used by the local
+                    // player; an item, creature or remote request leaves the use to vanilla.
                     player = Player.m_localPlayer;
                 }
 

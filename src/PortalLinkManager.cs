@@ -19,6 +19,7 @@ namespace PortalFlare
         private const string VanillaTargetKey = "target";
 
         private static bool _started;
+        private static Game _routerGame;
 
         internal static bool ShouldUsePortalFlareRouting()
         {
@@ -43,12 +44,15 @@ namespace PortalFlare
 
         internal static void Start(Game game)
         {
-            if (game == null || _started)
+            // A coroutine halts with its destroyed Game before it can clear _started, so a Game
+            // that is gone no longer holds the router back from a new one.
+            if (game == null || (_started && _routerGame != null))
             {
                 return;
             }
 
             _started = true;
+            _routerGame = game;
             game.StartCoroutine(RoutePortalsCoroutine(game));
             PortalFlareLog.Routing("PortalFlare router coroutine started.");
         }
@@ -457,9 +461,10 @@ namespace PortalFlare
         }
 
         /// <summary>
-        /// Runs until the Game object is destroyed, then clears _started so Start can launch a new
-        /// coroutine. The refresh interval is read once and floored at 0.5 seconds, so config
-        /// changes take effect only on the next start.
+        /// Runs until the Game object is destroyed, which halts it with its host; Start then sees
+        /// the Game gone and launches a new coroutine on the next one. The refresh interval is
+        /// read once and floored at 0.5 seconds, so config changes take effect only on the next
+        /// start.
         /// </summary>
         private static IEnumerator RoutePortalsCoroutine(Game game)
         {
