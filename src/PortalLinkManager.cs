@@ -193,8 +193,7 @@ namespace PortalFlare
             // A receive-only portal must not look like a live outbound source, so its
             // target-found state is forced off; other modes follow the stored target.
             bool hasLiveTarget = route.Mode != PortalRouteMode.ReceiveOnly && !zdo.GetZDOID(VanillaTargetKey).IsNone();
-            bool targetFoundState = hasLiveTarget;
-            TrySetPortalRuntimeTargetState(portal, targetFoundState);
+            TrySetPortalRuntimeTargetState(portal, hasLiveTarget);
 
             PortalColorManager.Apply(portal);
         }
