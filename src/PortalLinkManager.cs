@@ -962,7 +962,7 @@ namespace PortalFlare
                         // Only touch fields that look like a target-found/target-valid flag.
                         if (lower == "m_target_found" || lower == "m_targetfound" || lower == "m_havetarget" ||
                             lower == "m_has_target" || lower == "m_hastarget" || lower == "m_targetvalid" ||
-                            lower == "m_validtarget" || (lower.Contains(VanillaTargetKey) && (lower.Contains("found") || lower.Contains("valid"))))
+                            lower == "m_validtarget" || (lower.Contains("target") && (lower.Contains("found") || lower.Contains("valid"))))
                         {
                             try
                             {
