@@ -1479,7 +1479,7 @@ namespace PortalFlare
             // The budget is floored at 50 portals per call, so a configured value of 10 still
             // yields only after 50 additions.
             int perPass = Mathf.Max(50, ModConfig.PortalLinkScanBudget.Value);
-            int scanned = 0;
+            int added = 0;
 
             // Sector objects can be huge. Resume by sector index instead of allocating one giant list of every
             // ZDO in the world every link pass.
@@ -1492,7 +1492,7 @@ namespace PortalFlare
                     {
                         if (TryAddPortalZdo(list[i], prefabHashes, seen, result))
                         {
-                            scanned++;
+                            added++;
                         }
                     }
                 }
@@ -1500,7 +1500,7 @@ namespace PortalFlare
                 // The index advances before the budget check, so the next call resumes at the
                 // following sector rather than rescanning this one.
                 index++;
-                if (scanned >= perPass)
+                if (added >= perPass)
                 {
                     return false;
                 }
