@@ -4,7 +4,7 @@ using Xunit;
 namespace PortalFlare.Tests
 {
     /// <summary>
-    /// The rules beneath the jobs, called directly on stand-in ZDOs.
+    /// The rules beneath a portal's stored data and colours, called directly on stand-in ZDOs.
     /// </summary>
     public class RuleTests
     {
